@@ -9,10 +9,9 @@ namespace EchoServer
 {
     public static class Program
     {
-        public static void Main(string[] args)
+        public static void Main()
         {
-            Start(args.Length > 0 ? args[0] : "http://127.0.0.1:4649/");
-            Console.WriteLine("Echo server running; Ctrl+C stops it.");
+            Start("http://127.0.0.1:4649/");
             Thread.Sleep(Timeout.Infinite);
         }
 

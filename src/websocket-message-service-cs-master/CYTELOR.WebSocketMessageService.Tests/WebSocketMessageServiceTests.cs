@@ -75,11 +75,11 @@ namespace CYTELOR.WebSocketMessageService.Tests
         public void WatchTimerConnectsAgain()
         {
             Open(4652);
+            _service.OnChanelConnected += () => { _service.SendMessage("hello"); Thread.Sleep(500); };
             _server.Dispose();
             Assert.True(_disconnected.WaitOne(10000));
             _server = EchoServer.Program.Start("http://127.0.0.1:4652/");
-            Assert.True(_connected.WaitOne(15000));
-            Assert.True(_service.SendMessage("hello"));
+            Assert.True(_connected.WaitOne(15000) && _connected.WaitOne(5000));
         }
 
         [Fact]

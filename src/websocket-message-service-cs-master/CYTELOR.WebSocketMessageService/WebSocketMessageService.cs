@@ -62,7 +62,14 @@ namespace CYTELOR.WebSocketMessageService
 
                         if(_webSocketClient != null)
                         {
-                            _webSocketClient.Connect();
+                            try
+                            {
+                                _webSocketClient.Connect();
+                            }
+                            catch(Exception exc)
+                            {
+                                _logger?.WriteException(exc);
+                            }
 
                             isAlive = _webSocketClient.Ping();
 
