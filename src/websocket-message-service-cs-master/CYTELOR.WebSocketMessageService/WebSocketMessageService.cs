@@ -9,7 +9,7 @@ namespace CYTELOR.WebSocketMessageService
     {
         #region private members
 
-        private string _serviceURL                               = null; 
+        private string _serviceURL                               = null;
         private WebSocket _webSocketClient                       = null;
         private Timer _checkConnectionStateTimer                 = null;
         private long _checkConnectionTimerRunning                = 0;
